@@ -145,7 +145,7 @@ namespace WorkerServiceACM_V5
                     {
                         while (await timer.WaitForNextTickAsync(stoppingToken))
                         {
-                            diff(nodeCount);
+                            await diff(nodeCount).WaitAsync(stoppingToken);
                         }
                     }
                     catch (OperationCanceledException)
@@ -158,9 +158,9 @@ namespace WorkerServiceACM_V5
         }
 
 
-        private void diff(int nodeCount)
+        private Task diff(int nodeCount)
         {
-            Task.Run(async () =>
+            Task run = Task.Run(async () =>
             {
                 while (true)
                 {
@@ -298,6 +298,7 @@ namespace WorkerServiceACM_V5
 
 
             LogError("Searching New Identities job executed successfully at: " + DateTime.Now.ToString());
+            return run;
         }
 
 

@@ -23,7 +23,7 @@ namespace WorkerServiceACM_V5.Tests
 
         static Service()
         {
-            // every tick of the Worker blocks a pool thread for a minute
+            // every run of the Worker blocks a pool thread for a minute
             ThreadPool.SetMinThreads(200, 200);
         }
 
@@ -54,6 +54,12 @@ namespace WorkerServiceACM_V5.Tests
                   "LicenseData": "{{licenseData}}", "LicenseSignature": "c2lnbmF0dXJl", "PublicKey": "a2V5"
                 }
                 """);
+            await StartWorker();
+        }
+
+        // a new Worker, against the same stand-ins and database
+        public async Task StartWorker()
+        {
             host = Host.CreateDefaultBuilder().UseWindowsService().ConfigureServices(services => services.AddHostedService<Worker>()).Build();
             await host.StartAsync();
         }
@@ -77,9 +83,9 @@ namespace WorkerServiceACM_V5.Tests
             return rows;
         }
 
-        public static async Task WaitFor(Func<bool> condition)
+        public static async Task WaitFor(Func<bool> condition, int seconds = 30)
         {
-            for (int i = 0; i < 300 && !condition(); i++)
+            for (int i = 0; i < seconds * 10 && !condition(); i++)
                 await Task.Delay(100);
             Assert.True(condition());
         }

@@ -27,8 +27,11 @@ namespace WorkerServiceACM_V5.Tests
             await service.Start();
             await WaitFor(() => Log.Contains("The SyncUsers process was executed successfully"));
             int syncs = Count(": Identities job executed");
-            int ticks = Count("Max modifyTimestamp DB:");
-            await WaitFor(() => Count("Max modifyTimestamp DB:") >= ticks + 3);
+            await service.Stop();
+            await service.StartWorker();
+            // one run, with its minute's wait, though the Interval is a second
+            await Task.Delay(4000);
+            Assert.Equal(2, Count("Max modifyTimestamp DB:"));
             Assert.Equal(syncs, Count(": Identities job executed"));
 
             string file = Path.Combine(service.Data, "identities.xml");
@@ -37,7 +40,7 @@ namespace WorkerServiceACM_V5.Tests
             ben.Element("plasecFname")!.Value = "Benjamin";
             ben.Element("modifyTimestamp")!.Value = "20250101000000Z";
             identities.Save(file);
-            await WaitFor(() => service.Rows("Users").Contains("1002|Benjamin||Ortiz"));
+            await WaitFor(() => service.Rows("Users").Contains("1002|Benjamin||Ortiz"), 90);
             Assert.Contains("1002|Benjamin||Ortiz|1|2025-01-01 00:00:00.000", service.Rows("IDENTITIES"));
         }
 
