@@ -60,6 +60,7 @@ namespace WorkerServiceACM_V5.Tests
         // a new Worker, against the same stand-ins and database
         public async Task StartWorker()
         {
+            host?.Dispose();
             host = Host.CreateDefaultBuilder().UseWindowsService().ConfigureServices(services => services.AddHostedService<Worker>()).Build();
             await host.StartAsync();
         }
