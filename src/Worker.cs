@@ -359,9 +359,9 @@ namespace WorkerServiceACM_V5
 
 
                         // Crear DataTable para identidades y grupos
-                        DataTable dataTable2 = new DataTable();
-                        dataTable2.Columns.Add("cn_identities", typeof(string));
-                        dataTable2.Columns.Add("cn_groups", typeof(string));
+                        DataTable dataTableIdentitiesGroups = new DataTable();
+                        dataTableIdentitiesGroups.Columns.Add("cn_identities", typeof(string));
+                        dataTableIdentitiesGroups.Columns.Add("cn_groups", typeof(string));
 
                       
                         // Inicializa el recuento de nodos procesados y el total de registros con valores vacíos
@@ -403,7 +403,7 @@ namespace WorkerServiceACM_V5
                                     // Inserta los valores de plasecidentityRoleDN en la tabla de identidades y grupos
                                     foreach (var roleCn in roleCnValues)
                                     {
-                                        dataTable2.Rows.Add(cn, roleCn);
+                                        dataTableIdentitiesGroups.Rows.Add(cn, roleCn);
                                     }
 
                                     processedNodes++; // Incrementa el contador de nodos procesados
@@ -425,8 +425,8 @@ namespace WorkerServiceACM_V5
 
 
 
-                        BulkInsertData2(dataTable);
-                        BulkInsertData_Identities_Group(dataTable2);
+                        BulkInsertData_Identities(dataTable);
+                        BulkInsertData_Identities_Group(dataTableIdentitiesGroups);
                         // Syn users table and identities table
                          SyncUsers();
 
@@ -648,7 +648,7 @@ namespace WorkerServiceACM_V5
 
 
 
-                        BulkInsertData3(dataTable);
+                        BulkInsertData_Tokens(dataTable);
 
 
 
@@ -701,7 +701,7 @@ namespace WorkerServiceACM_V5
             return string.Empty;
         }
 
-        private void BulkInsertData2(DataTable dataTable)
+        private void BulkInsertData_Identities(DataTable dataTable)
         {
             string connectionString = stringCon;
 
@@ -748,7 +748,7 @@ namespace WorkerServiceACM_V5
             }
         }
 
-        private void BulkInsertData3(DataTable dataTable)
+        private void BulkInsertData_Tokens(DataTable dataTable)
         {
             string connectionString = stringCon;
 
