@@ -906,8 +906,8 @@ namespace WorkerServiceACM_V5
                         // Nombre del procedimiento almacenado a ejecutar
                         string storedProcedure = "EXEC SYNCUSERS";
 
-                            SqlCommand clearTableCommand = new SqlCommand(storedProcedure, connection, transaction);
-                            clearTableCommand.ExecuteNonQuery();
+                            SqlCommand syncUsersCommand = new SqlCommand(storedProcedure, connection, transaction);
+                            syncUsersCommand.ExecuteNonQuery();
 
                             LogError("The SyncUsers process was executed successfully");
                             transaction.Commit();
