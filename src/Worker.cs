@@ -218,9 +218,8 @@ namespace WorkerServiceACM_V5
 
                  
               
-                        // Inicializa el recuento de nodos procesados y el total de registros con valores vacíos
+                        // Inicializa el recuento de nodos procesados
                         int processedNodes = 1;
-                        int totalEmptyValues = 0; // Contador para registros con valores vacíos
 
                         foreach (var identity in identities)
                         {
@@ -243,9 +242,6 @@ namespace WorkerServiceACM_V5
                             if (DebugApp == "True")
                             LogError(name + " " + lastname +" last modifyTimestamp: " + modifyTimestamp);
 
-                            // Extrae los valores de plasecidentityRoleDN
-                            var roleCnValues = identity.Descendants("plasecidentityRoleDN").Select(node => ExtractValueFromDn(node.Value, "cn")).ToList();
-
                             // Verifica si los campos requeridos no están vacíos
                             if (!string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(lastname))
                             {
@@ -258,8 +254,6 @@ namespace WorkerServiceACM_V5
                             }
                             else
                             {
-                                totalEmptyValues++; // Incrementa el contador de registros con valores vacíos
-
                                 // Log para registros con valores vacíos
                                 LogError($"Record with null or empty values ​​found: plasecFname = {name}, plasecLname = {lastname}");
                             }
@@ -342,7 +336,6 @@ namespace WorkerServiceACM_V5
                         string middleName = "";
                         string lastname = "";
                         string status = "";
-                        string query = "";
                         string modifyTimestamp = "";
 
                         XDocument xmlDoc = XDocument.Parse(result);
@@ -717,8 +710,6 @@ namespace WorkerServiceACM_V5
                         {
                             // Limpiar la tabla de destino
                             SqlCommand clearTableCommand = new SqlCommand("TRUNCATE TABLE IDENTITIES", connection, transaction);
-                            SqlCommand command = connection.CreateCommand();
-                            command.Transaction = transaction;
                             clearTableCommand.ExecuteNonQuery();
 
                             // Realizar la copia de datos utilizando SqlBulkCopy
@@ -764,8 +755,6 @@ namespace WorkerServiceACM_V5
                         {
                             // Limpiar la tabla de destino
                             SqlCommand clearTableCommand = new SqlCommand("TRUNCATE TABLE Token", connection, transaction);
-                            SqlCommand command = connection.CreateCommand();
-                            command.Transaction = transaction;
                             clearTableCommand.ExecuteNonQuery();
 
                             // Realizar la copia de datos utilizando SqlBulkCopy
@@ -811,8 +800,6 @@ namespace WorkerServiceACM_V5
                         {
                             // Limpiar la tabla de destino
                             SqlCommand clearTableCommand = new SqlCommand("TRUNCATE TABLE Groups", connection, transaction);
-                            SqlCommand command = connection.CreateCommand();
-                            command.Transaction = transaction;
                             clearTableCommand.ExecuteNonQuery();
 
                             // Realizar la copia de datos utilizando SqlBulkCopy
@@ -858,8 +845,6 @@ namespace WorkerServiceACM_V5
                         {
                             // Limpiar la tabla de destino
                             SqlCommand clearTableCommand = new SqlCommand("TRUNCATE TABLE Identities_Groups", connection, transaction);
-                            SqlCommand command = connection.CreateCommand();
-                            command.Transaction = transaction;
                             clearTableCommand.ExecuteNonQuery();
 
                             // Realizar la copia de datos utilizando SqlBulkCopy
