@@ -183,12 +183,10 @@ namespace WorkerServiceACM_V5
                         using (var client = new HttpClient(clientHandler))
                         {
 
-                            string appusr = AvigilonUsr;
-                            string apppwd = AvigilonPwd;
                             string url = $"https://{host}/identities.xml?filter=(modifyTimestamp>={maxModifyTimestampDB})";
                             LogError("Last modifyTimestamp>=" + maxModifyTimestampDB);
                             // Codificar usuario y contraseña en Base64
-                            var byteArray = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes($"{appusr}:{apppwd}"));
+                            var byteArray = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes($"{AvigilonUsr}:{AvigilonPwd}"));
                             client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", byteArray);
 
                             var response = client.GetAsync(url).Result;
@@ -317,12 +315,10 @@ namespace WorkerServiceACM_V5
                         using (var client = new HttpClient(clientHandler))
                         {
 
-                            string appusr = AvigilonUsr;
-                            string apppwd = AvigilonPwd;
                             string url = "https://" + host + "/identities.xml?filter=plasecLname=*";
 
                             // Codificar usuario y contraseña en Base64
-                            var byteArray = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes($"{appusr}:{apppwd}"));
+                            var byteArray = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes($"{AvigilonUsr}:{AvigilonPwd}"));
                             client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", byteArray);
 
                             var response = client.GetAsync(url).Result;
@@ -476,13 +472,11 @@ namespace WorkerServiceACM_V5
                         using (var client = new HttpClient(clientHandler))
                         {
 
-                            string appusr = AvigilonUsr;
-                            string apppwd = AvigilonPwd;
                             string url = "https://" + host + "/roles.xml";
 
 
                             // Codificar usuario y contraseña en Base64
-                            var byteArray = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes($"{appusr}:{apppwd}"));
+                            var byteArray = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes($"{AvigilonUsr}:{AvigilonPwd}"));
                             client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", byteArray);
 
                             var response = client.GetAsync(url).Result;
@@ -582,12 +576,10 @@ namespace WorkerServiceACM_V5
                         using (var client = new HttpClient(clientHandler))
                         {
 
-                            string appusr = AvigilonUsr;
-                            string apppwd = AvigilonPwd;
                             string url = "https://" + host + "/identities/-1/tokens.xml";
 
                             // Codificar usuario y contraseña en Base64
-                            var byteArray = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes($"{appusr}:{apppwd}"));
+                            var byteArray = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes($"{AvigilonUsr}:{AvigilonPwd}"));
                             client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", byteArray);
 
                             var response = client.GetAsync(url).Result;
@@ -696,11 +688,10 @@ namespace WorkerServiceACM_V5
 
         private void BulkInsertData_Identities(DataTable dataTable)
         {
-            string connectionString = stringCon;
 
             try
             {
-                using (SqlConnection connection = new SqlConnection(connectionString))
+                using (SqlConnection connection = new SqlConnection(stringCon))
                 {
                     connection.Open();
 
@@ -741,11 +732,10 @@ namespace WorkerServiceACM_V5
 
         private void BulkInsertData_Tokens(DataTable dataTable)
         {
-            string connectionString = stringCon;
 
             try
             {
-                using (SqlConnection connection = new SqlConnection(connectionString))
+                using (SqlConnection connection = new SqlConnection(stringCon))
                 {
                     connection.Open();
 
@@ -786,11 +776,10 @@ namespace WorkerServiceACM_V5
 
         private void BulkInsertData_Group(DataTable dataTable)
         {
-            string connectionString = stringCon;
 
             try
             {
-                using (SqlConnection connection = new SqlConnection(connectionString))
+                using (SqlConnection connection = new SqlConnection(stringCon))
                 {
                     connection.Open();
 
@@ -831,11 +820,10 @@ namespace WorkerServiceACM_V5
 
         private void BulkInsertData_Identities_Group(DataTable dataTable)
         {
-            string connectionString = stringCon;
 
             try
             {
-                using (SqlConnection connection = new SqlConnection(connectionString))
+                using (SqlConnection connection = new SqlConnection(stringCon))
                 {
                     connection.Open();
 
@@ -876,11 +864,10 @@ namespace WorkerServiceACM_V5
 
         private void SyncUsers()
         {
-            string connectionString = stringCon;
 
             try
             {
-                using (SqlConnection connection = new SqlConnection(connectionString))
+                using (SqlConnection connection = new SqlConnection(stringCon))
                 {
                     connection.Open();
 
@@ -1076,15 +1063,13 @@ namespace WorkerServiceACM_V5
         public DateTime GetMaxModifyTimestamp()
         {
 
-            string connectionString = stringCon;
-            DateTime sqlEpochStart = new DateTime(2000, 1, 1); 
-            DateTime maxModifyTimestamp = sqlEpochStart;
+            DateTime maxModifyTimestamp = new DateTime(2000, 1, 1);
             string query = "SELECT ISNULL(MAX(modifyTimestamp), '2000-01-01') FROM [Identities];";
             
 
             try
             {
-                using (SqlConnection connection = new SqlConnection(connectionString))
+                using (SqlConnection connection = new SqlConnection(stringCon))
                 {
                     connection.Open();
                     using (SqlCommand command = new SqlCommand(query, connection))
@@ -1109,10 +1094,7 @@ namespace WorkerServiceACM_V5
             if (dataTable.Rows.Count == 0)
             {
 
-                DateTime sqlEpochStart = new DateTime(2000, 1, 1);
-                DateTime maxModifyTimestamp = sqlEpochStart;// Define un valor por defecto si no hay filas
-
-                return maxModifyTimestamp;
+                return new DateTime(2000, 1, 1); // Define un valor por defecto si no hay filas
             }
 
             return dataTable.AsEnumerable()
